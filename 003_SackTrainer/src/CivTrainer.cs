@@ -85,7 +85,7 @@ internal static class CivTrainer
     {
         // The first call passes no buffer and expects 122 with the needed size. Sizes under 4 or
         // over 2,000,000 are refused.
-        int length = 0; if (GetExtendedTcpTable(0, ref length, false, /* AF_INET */ 2, /* TCP_TABLE_OWNER_PID_CONNECTIONS */ 3, 0) != 122 || length is < 4 or > 2_000_000) return false;
+        int length = 0; if (GetExtendedTcpTable(IntPtr.Zero, ref length, false, /* AF_INET */ 2, /* TCP_TABLE_OWNER_PID_CONNECTIONS */ 3, 0) != 122 || length is < 4 or > 2_000_000) return false;
         IntPtr buffer = Marshal.AllocHGlobal(length);
         try
         {

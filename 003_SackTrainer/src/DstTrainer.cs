@@ -118,7 +118,7 @@ static class DstTrainer
             var state = ReadState(next, game.Build, action);
             // Reporting more items than ordered counts as an error. Without an order the
             // comparison with null is false, so the state passes through.
-            return state.ItemCount > order?.Count
+            return state.Item > order?.Count
               ? new WorldBoxTrainer.State("error", game.Build)
               : state;
           }
@@ -156,7 +156,7 @@ static class DstTrainer
 
     // The line goes right after any UTF-8 BOM. A missing or empty file ends up holding only this
     // line.
-    byte[] content = [.. bytes[..start], .. Encoding.ASCII.GetBytes(ModLine + "\r\n"), .. bytes[start..]];
+    byte[] content = [.. bytes.AsSpan(0, start), .. Encoding.ASCII.GetBytes(ModLine + "\r\n"), .. bytes.AsSpan(start)];
     UnityLiveTrainer.WriteFile(path, content, true);
   }
 
@@ -214,12 +214,12 @@ static class DstTrainer
 
     int? itemCount = fields.Length > 8 ? ItemOrders.ReadCount(ref fields, 20) : null;
     if (action == 'i' && itemCount is null)
-      return new WorldBoxTrainer.State("error", build, Error: "El mod no confirmó el objeto.");
+      return new WorldBoxTrainer.State("error", build, Message: "El mod no confirmó el objeto.");
 
     // A ready reply has exactly 8 fields: session, id, state, four unsigned integers and a god
     // flag. NumberStyles.None rejects signs.
     if (fields[2] is not "ready" || fields.Length != 8 || fields[7] is not ("god:0" or "god:1")
-      || fields[3..7].Any(value => !int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out _)))
+      || fields.Skip(3).Take(4).Any(value => !int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out _)))
       return new WorldBoxTrainer.State("error", build);
 
     bool god = fields[7] == "god:1";
@@ -235,8 +235,8 @@ static class DstTrainer
     };
 
     return new WorldBoxTrainer.State(adapterStatus, build,
-      Detail: $"Vida {fields[3]} % · Hambre {fields[4]} % · Cordura {fields[5]} % · Movimiento ×{fields[6]}",
-      IsGod: god,
-      ItemCount: action == 'i' ? itemCount : null);
+      Value: $"Vida {fields[3]} % · Hambre {fields[4]} % · Cordura {fields[5]} % · Movimiento ×{fields[6]}",
+      God: god,
+      Item: action == 'i' ? itemCount : null);
   }
 }

@@ -21,29 +21,29 @@ internal sealed class RepoTrainer {
   };
   internal async Task<WorldBoxTrainer.State> ExecuteAsync(string command) {
     var game = GameCatalog.SteamGames().FirstOrDefault(entry => entry.AppId == AppId);
-    if (game is null) return new("missing", null, null, null, null, null, null, null, null);
+    if (game is null) return new("missing");
     var executable = Path.Combine(game.Root, "REPO.exe");
     var dll = new FileInfo(Path.Combine(game.Root, "REPO_Data", "Managed", "Assembly-CSharp.dll"));
     if (game.Build != Build || !File.Exists(executable) || !dll.Exists)
-      return new("incompatible", game.Build, null, null, null, null, null, null, null);
+      return new("incompatible", game.Build);
     var stamp = (dll.FullName, dll.Length, dll.LastWriteTimeUtc);
     // Only "inspect" may reuse an earlier hash check, and only while the file stamp is unchanged.
     // Every other command hashes the file again.
     if (verified != stamp || command != "inspect") {
       // Cleared first, so a failed or interrupted check leaves nothing marked verified.
       verified = null;
-      await using var input = dll.OpenRead();
+      using var input = dll.OpenRead();
       if (Convert.ToHexString(await SHA256.HashDataAsync(input)) != Hash)
-        return new("incompatible", game.Build, null, null, null, null, null, null, null);
+        return new("incompatible", game.Build);
       verified = stamp;
     }
     using var process = WorldBoxTrainer.FindProcess(executable);
     if (process is not null)
       return await UnityLiveTrainer.QueryActionAsync("repo", process.Id, game.Build, Action(command));
     // Only "open" launches the game. Other commands need it already running.
-    if (command != "open") return new("liveClosed", game.Build, null, null, null, null, null, null, null);
+    if (command != "open") return new("liveClosed", game.Build);
     await UnityLiveTrainer.PrepareAsync(game.Root);
     using var _ = Process.Start(new ProcessStartInfo("steam://rungameid/3241660") { UseShellExecute = true });
-    return new("starting", game.Build, null, null, null, null, null, null, null);
+    return new("starting", game.Build);
   }
 }

@@ -50,7 +50,7 @@ internal static class UnityLiveTrainer
                 if (!target.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("El cargador contiene una ruta inesperada.");
                 using var bytes = new MemoryStream();
-                await using (var source = entry.Open())
+                using (var source = entry.Open())
                 {
                     await source.CopyToAsync(bytes);
                     var value = bytes.ToArray();
