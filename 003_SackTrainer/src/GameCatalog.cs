@@ -22,6 +22,9 @@ internal static class GameCatalog
         "228980", "245850", "343050", "1325860", "1368950", "1486350", "391750", "431960",
     ];
 
+    // SACKTRAINER_STORE points the store search at another host, such as a stand-in on this machine.
+    private static readonly string Store = Environment.GetEnvironmentVariable("SACKTRAINER_STORE") ?? "https://store.steampowered.com";
+
     internal static string SteamRoot()
     {
         using var key = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");
@@ -130,7 +133,7 @@ internal static class GameCatalog
     /// </summary>
     internal static async Task<Entry[]> SearchAsync(string query)
     {
-        var body = await Http.GetByteArrayAsync("https://store.steampowered.com/api/storesearch/?l=spanish&cc=mx&term="
+        var body = await Http.GetByteArrayAsync(Store + "/api/storesearch/?l=spanish&cc=mx&term="
             + Uri.EscapeDataString(query));
         using var document = JsonDocument.Parse(body);
         if (document.RootElement.ValueKind != JsonValueKind.Object

@@ -1,0 +1,56 @@
+using System.Diagnostics;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// The stand-ins that the tests run against, set up once under the tests' own HOME
+/// (test.runsettings): the stand-in Steam folder, Mono's registry and the URL launchers on PATH.
+/// </summary>
+static class Stand {
+  internal static readonly string Home = Environment.GetEnvironmentVariable("HOME") ?? "";
+  internal static readonly string Root = FindRoot(AppContext.BaseDirectory);
+  internal static readonly string Apps = Path.Combine(Home, "steam", "steamapps");
+
+  static Stand() {
+    if (!Home.StartsWith("/tmp/sacktrainer-tests/", StringComparison.Ordinal))
+      throw new InvalidOperationException("Run the tests with test.runsettings, which sets HOME.");
+    if (Directory.Exists(Home)) Directory.Delete(Home, true);
+    Directory.CreateDirectory(Home);
+    Run("bash", Path.Combine(Root, "stubs", "steam", "setup"));
+    Environment.SetEnvironmentVariable("PATH", Path.Combine(Home, "launchers") + ":" + Environment.GetEnvironmentVariable("PATH"));
+  }
+
+  internal static void Ready() { }
+
+  static string FindRoot(string folder) =>
+    Directory.Exists(Path.Combine(folder, "stubs")) ? folder : FindRoot(Path.GetDirectoryName(Path.GetFullPath(folder).TrimEnd('/'))!);
+
+  /// <summary>
+  /// Runs a program to its end and gives its output; a failure throws with its errors.
+  /// </summary>
+  internal static string Run(string file, params string[] arguments) {
+    using var process = Process.Start(new ProcessStartInfo(file, string.Join(" ", arguments.Select(Quote))) {
+      UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+    })!;
+    var output = process.StandardOutput.ReadToEndAsync();
+    var errors = process.StandardError.ReadToEnd();
+    process.WaitForExit();
+    if (process.ExitCode != 0) throw new InvalidOperationException(file + " failed: " + errors);
+    return output.Result;
+  }
+
+  static string Quote(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+
+  /// <summary>
+  /// Moves a game's app manifest away for the length of a test, so its trainer finds it missing.
+  /// </summary>
+  internal static IDisposable Uninstalled(string appId) {
+    var manifest = Path.Combine(Apps, "appmanifest_" + appId + ".acf");
+    File.Move(manifest, manifest + ".away");
+    return new Undo(() => File.Move(manifest + ".away", manifest));
+  }
+
+  sealed class Undo(Action undo) : IDisposable {
+    public void Dispose() => undo();
+  }
+}
