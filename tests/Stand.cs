@@ -22,6 +22,26 @@ static class Stand {
 
   internal static void Ready() { }
 
+  internal static string Game(string appId, params string[] path) =>
+    Path.Combine([GameCatalog.SteamGames().Single(game => game.AppId == appId).Root, .. path]);
+
+  /// <summary>
+  /// Starts a game's stand-in program as the game's executable, with its output readable; the
+  /// arguments are a script and its arguments, or lua5.1's options.
+  /// </summary>
+  internal static Process Start(string executable, params string[] arguments) =>
+    Process.Start(new ProcessStartInfo(executable, string.Join(" ", arguments.Select(Quote))) {
+      UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Home,
+    })!;
+
+  /// <summary>
+  /// Waits up to ten seconds for a condition.
+  /// </summary>
+  internal static async Task<bool> Until(Func<bool> condition) {
+    for (var tries = 0; tries < 100 && !condition(); tries++) await Task.Delay(100);
+    return condition();
+  }
+
   static string FindRoot(string folder) =>
     Directory.Exists(Path.Combine(folder, "stubs")) ? folder : FindRoot(Path.GetDirectoryName(Path.GetFullPath(folder).TrimEnd('/'))!);
 

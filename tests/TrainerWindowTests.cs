@@ -6,6 +6,7 @@ public class TrainerWindowTests {
     Assert.Equal("incompatible", (await TrainerWindow.Trainers["3241660"].Run("inspect", null)).Status);
     Assert.Equal("cetClosed", (await TrainerWindow.Trainers["1091500"].Run("inspect", null)).Status);
     Assert.Equal("dstClosed", (await TrainerWindow.Trainers["322330"].Run("inspect", null)).Status);
+    Assert.Equal("liveClosed", (await TrainerWindow.Trainers["289070"].Run("inspect", null)).Status);
   }
 
   [Fact]

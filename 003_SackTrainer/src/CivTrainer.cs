@@ -22,6 +22,37 @@ internal static class CivTrainer
         "heal" => "for _, u in p:GetUnits():Members() do u:SetDamage(0) end",
         "movement" => "for _, u in p:GetUnits():Members() do UnitManager.RestoreMovementToFormation(u); UnitManager.RestoreUnitAttacks(u) end",
         _ => null };
+    internal static async Task<WorldBoxTrainer.State> ExecuteAsync(string command)
+    {
+        GameCatalog.SteamInstall? game = GameCatalog.SteamGames().FirstOrDefault(entry => entry.AppId == AppId);
+        if (game is null) return new("missing");
+        string binaries = Path.Combine(game.Root, "Base", "Binaries", "Win64Steam");
+        using Process? process = WorldBoxTrainer.FindProcess(Path.Combine(binaries, "CivilizationVI.exe")) ?? WorldBoxTrainer.FindProcess(Path.Combine(binaries, "CivilizationVI_DX12.exe"));
+        if (process is null)
+        {
+            // Only "open" acts on a closed game: the tuner must be on before the game starts.
+            if (command != "open") return new("liveClosed", game.Build);
+            string options = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "My Games", "Sid Meier's Civilization VI", "AppOptions.txt");
+            if (File.Exists(options)) { string text = File.ReadAllText(options), enabled = TunerSetting.Replace(text, match => "EnableTuner" + match.Groups[1].Value + "1"); if (enabled != text) UnityLiveTrainer.WriteFile(options, Encoding.UTF8.GetBytes(enabled), true); }
+            Open(); return new("starting", game.Build);
+        }
+        string? action = Action(command);
+        if (action is null) return new("error", game.Build);
+        if (!OwnsTunerPort(process.Id)) return new("civTuner", game.Build);
+        // Connections are spaced at least 250 ms apart, so repeated clicks do not flood the port.
+        long wait = nextConnection - Environment.TickCount64; if (wait > 0) await Task.Delay((int)wait);
+        nextConnection = Environment.TickCount64 + 250;
+        using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(5));
+        using TcpClient client = new();
+        // Closing the client on timeout also ends a read that the stream itself cannot cancel.
+        using CancellationTokenRegistration closing = timeout.Token.Register(client.Close);
+        try
+        {
+            await client.ConnectAsync(System.Net.IPAddress.Loopback, TunerPort);
+            return await QueryAsync(client.GetStream(), game.Build, action, timeout.Token);
+        }
+        catch (Exception error) when (error is SocketException or IOException or ObjectDisposedException or OperationCanceledException) { return new("liveWaiting", game.Build); }
+    }
     private static void Open() { using Process? process = Process.Start(new ProcessStartInfo("steam://launch/289070/option1") { UseShellExecute = true }); }
     internal static async Task<WorldBoxTrainer.State> QueryAsync(Stream stream, string build, string action, CancellationToken cancel)
     {
@@ -85,7 +116,7 @@ internal static class CivTrainer
     {
         // The first call passes no buffer and expects 122 with the needed size. Sizes under 4 or
         // over 2,000,000 are refused.
-        int length = 0; if (GetExtendedTcpTable(IntPtr.Zero, ref length, false, /* AF_INET */ 2, /* TCP_TABLE_OWNER_PID_CONNECTIONS */ 3, 0) != 122 || length is < 4 or > 2_000_000) return false;
+        int length = 0; if (GetExtendedTcpTable(IntPtr.Zero, ref length, false, /* AF_INET */ 2, /* TCP_TABLE_OWNER_PID_LISTENER */ 3, 0) != 122 || length is < 4 or > 2_000_000) return false;
         IntPtr buffer = Marshal.AllocHGlobal(length);
         try
         {

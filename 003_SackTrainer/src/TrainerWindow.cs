@@ -21,6 +21,8 @@ internal sealed class TrainerWindow : Form {
       CyberpunkTrainer.ExecuteAsync),
     ["322330"] = new("dst", ["open", "inspect", "heal", "needs", "hunger", "sanity", "dry", "temperature", "run-fast", "run-sprint", "run-normal", "repair", "god-on", "god-off"],
       DstTrainer.ExecuteAsync),
+    ["289070"] = new("civ", ["open", "inspect", "gold", "faith", "culture", "envoys", "research", "civic", "production", "heal", "movement"],
+      (command, _) => CivTrainer.ExecuteAsync(command)),
   };
 
   static readonly Dictionary<string, string> Labels = new(StringComparer.Ordinal) {
@@ -32,6 +34,9 @@ internal sealed class TrainerWindow : Form {
     ["resupply"] = "Reabastecer", ["development"] = "Subir nivel", ["needs"] = "Necesidades", ["hunger"] = "Hambre",
     ["sanity"] = "Cordura", ["dry"] = "Secar", ["temperature"] = "Temperatura", ["run-fast"] = "Correr rápido",
     ["run-sprint"] = "Correr muy rápido", ["run-normal"] = "Velocidad normal", ["repair"] = "Reparar",
+    ["gold"] = "Oro", ["faith"] = "Fe", ["culture"] = "Cultura", ["envoys"] = "Enviados",
+    ["research"] = "Terminar investigación", ["civic"] = "Terminar principio", ["production"] = "Terminar producción",
+    ["movement"] = "Restaurar movimiento",
   };
 
   /// <summary>
@@ -58,6 +63,10 @@ internal sealed class TrainerWindow : Form {
     ["dstClosed"] = "El juego está cerrado. Ábrelo desde SackTrainer para activar el mod.",
     ["dstWaiting"] = "El mod todavía no responde. Entra en un mundo con el mod activo.",
     ["noEquipment"] = "No llevas nada equipado que reparar.",
+    ["civTuner"] = "El puerto del sintonizador no está activo. Cierra el juego y ábrelo desde SackTrainer.",
+    ["civResearch"] = "No hay ninguna tecnología en investigación.",
+    ["civCivic"] = "No hay ningún principio en desarrollo.",
+    ["civProduction"] = "La capital no está produciendo nada.",
   };
 
   readonly TextBox search = new() { Dock = DockStyle.Fill };
