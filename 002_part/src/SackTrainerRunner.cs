@@ -191,7 +191,7 @@ internal static class SackTrainerRunner
             }
             return true;
         }
-        catch (Exception error) { harmony.UnpatchSelf(); logger.LogWarning(error); return false; }
+        catch (Exception error) { harmony.UnpatchAll(harmony.Id); logger.LogWarning(error); return false; }
     }
 
     private static HarmonyMethod Hook(string name)
