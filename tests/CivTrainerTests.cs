@@ -73,9 +73,8 @@ public class CivTunerTests {
     Assert.Equal("starting", (await CivTrainer.ExecuteAsync("open")).Status);
     Assert.Equal(";; Tuner\r\nEnableTuner 1\r\nPlayMovies 1\r\n", File.ReadAllText(options));
     var executable = Stand.Game("289070", "Base", "Binaries", "Win64Steam", "CivilizationVI.exe");
-    Assert.True(await Stand.Until(() => { using var found = WorldBoxTrainer.FindProcess(executable); return found is not null; }));
-    using var started = WorldBoxTrainer.FindProcess(executable)!;
-    started.Kill();
+    Assert.True(await Stand.Until(() => Stand.Running(executable)));
+    Stand.Stop(executable);
   }
 
   [Fact]

@@ -21,18 +21,10 @@ public sealed class CyberGame : IDisposable {
   /// </summary>
   internal static void Install() {
     Stand.Ready();
-    Stop();
+    Stand.Stop(Executable);
     Assert.Equal("starting", CyberpunkTrainer.ExecuteAsync("open").Result.Status);
-    Assert.True(Stand.Until(() => { using var game = WorldBoxTrainer.FindProcess(Executable); return game is not null; }).Result);
-    Stop();
-  }
-
-  internal static void Stop() {
-    for (var game = WorldBoxTrainer.FindProcess(Executable); game is not null; game = WorldBoxTrainer.FindProcess(Executable)) {
-      game.Kill();
-      game.WaitForExit();
-      game.Dispose();
-    }
+    Assert.True(Stand.Until(() => Stand.Running(Executable)).Result);
+    Stand.Stop(Executable);
   }
 
   /// <summary>

@@ -22,11 +22,7 @@ public sealed class DstGame : IDisposable {
   /// Stops the running game and leaves no status behind.
   /// </summary>
   internal static void Stop() {
-    for (var game = WorldBoxTrainer.FindProcess(Executable); game is not null; game = WorldBoxTrainer.FindProcess(Executable)) {
-      game.Kill();
-      game.WaitForExit();
-      game.Dispose();
-    }
+    Stand.Stop(Executable);
     if (Directory.Exists(Saves)) Directory.Delete(Saves, true);
   }
 

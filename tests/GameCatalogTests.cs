@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 public class GameCatalogTests {
   public GameCatalogTests() => Stand.Ready();
 
@@ -27,9 +25,7 @@ public class GameCatalogTests {
 
   [Fact]
   public async Task SearchListsTheStoreAppsThatMatch() {
-    using var store = Process.Start(new ProcessStartInfo("lua5.1", "\"" + Path.Combine(Stand.Root, "stubs", "store", "server.lua") + "\" 18081") {
-      UseShellExecute = false, RedirectStandardOutput = true,
-    })!;
+    using var store = Stand.Start("lua5.1", Path.Combine(Stand.Root, "stubs", "store", "server.lua"), "18081");
     try {
       store.StandardOutput.ReadLine();
       var found = await GameCatalog.SearchAsync("subnautica");

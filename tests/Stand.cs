@@ -26,13 +26,29 @@ static class Stand {
     Path.Combine([GameCatalog.SteamGames().Single(game => game.AppId == appId).Root, .. path]);
 
   /// <summary>
-  /// Starts a game's stand-in program as the game's executable, with its output readable; the
-  /// arguments are a script and its arguments, or lua5.1's options.
+  /// Starts a program, such as a game's stand-in as the game's executable (with a script and its
+  /// arguments, or lua5.1's options), with its input and output at hand.
   /// </summary>
   internal static Process Start(string executable, params string[] arguments) =>
     Process.Start(new ProcessStartInfo(executable, string.Join(" ", arguments.Select(Quote))) {
-      UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Home,
+      UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Home,
     })!;
+
+  internal static bool Running(string executable) {
+    using var game = WorldBoxTrainer.FindProcess(executable);
+    return game is not null;
+  }
+
+  /// <summary>
+  /// Stops every process of that executable.
+  /// </summary>
+  internal static void Stop(string executable) {
+    for (var game = WorldBoxTrainer.FindProcess(executable); game is not null; game = WorldBoxTrainer.FindProcess(executable)) {
+      game.Kill();
+      game.WaitForExit();
+      game.Dispose();
+    }
+  }
 
   /// <summary>
   /// Waits up to ten seconds for a condition.
@@ -46,17 +62,13 @@ static class Stand {
     Directory.Exists(Path.Combine(folder, "stubs")) ? folder : FindRoot(Path.GetDirectoryName(Path.GetFullPath(folder).TrimEnd('/'))!);
 
   /// <summary>
-  /// Runs a program to its end and gives its output; a failure throws with its errors.
+  /// Runs a program to its end; a failure throws.
   /// </summary>
-  internal static string Run(string file, params string[] arguments) {
-    using var process = Process.Start(new ProcessStartInfo(file, string.Join(" ", arguments.Select(Quote))) {
-      UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
-    })!;
-    var output = process.StandardOutput.ReadToEndAsync();
-    var errors = process.StandardError.ReadToEnd();
+  internal static void Run(string file, params string[] arguments) {
+    using var process = Start(file, arguments);
+    process.StandardOutput.ReadToEnd();
     process.WaitForExit();
-    if (process.ExitCode != 0) throw new InvalidOperationException(file + " failed: " + errors);
-    return output.Result;
+    if (process.ExitCode != 0) throw new InvalidOperationException(file + " failed.");
   }
 
   static string Quote(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";

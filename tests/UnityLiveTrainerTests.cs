@@ -10,12 +10,8 @@ sealed class UnityGame : IDisposable {
 
   internal UnityGame(string process, string game, string profile, params string[] options) {
     Profile = profile;
-    Host = Process.Start(new ProcessStartInfo("mono", string.Join(" ", new[] {
-      Path.Combine(Stand.Root, "stubs", "unity", "host", "bin", "UnityHost.exe"), process,
-      Path.Combine(Stand.Root, "stubs", "unity", "games", "bin", game), Install(),
-    }.Concat(options).Select(text => "\"" + text + "\""))) {
-      UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
-    })!;
+    Host = Stand.Start("mono", [Path.Combine(Stand.Root, "stubs", "unity", "host", "bin", "UnityHost.exe"), process,
+      Path.Combine(Stand.Root, "stubs", "unity", "games", "bin", game), Install(), .. options]);
     Channel = Path.Combine(Stand.Home, ".local", "share", "SackTrainer", "Live", Host.Id.ToString());
     Assert.True(Stand.Until(() => File.Exists(Path.Combine(Channel, "profile"))).Result);
   }
