@@ -16,7 +16,7 @@ internal static class CivTrainer
     {
         "inspect" => "", "gold" => "p:GetTreasury():ChangeGoldBalance(1000)",
         "faith" => "p:GetReligion():ChangeFaithBalance(1000)", "culture" => "p:GetCulture():ChangeCurrentCulturalProgress(1000)",
-        "envoys" => "p:GetInfluence():ChangeTokensToGive(3)", "research" => "local t = p:GetTechs(); local i = t:GetResearchingTech(); if i == -1 then print(marker .. 'research'); return end; t:ChangeCurrentResearchProgress(t:GetResearchCost(i) - t:GetResearchProgress())",
+        "envoys" => "p:GetInfluence():ChangeTokensToGive(3)", "research" => "local t = p:GetTechs(); local i = t:GetResearchingTech(); if i == -1 then print(marker .. 'research'); return end; t:ChangeCurrentResearchProgress(t:GetResearchCost(i) - t:GetResearchProgress(i))",
         "civic" => "local c = p:GetCulture(); local i = c:GetProgressingCivic(); if not i or i < 0 then print(marker .. 'civic'); return end; c:ChangeCurrentCulturalProgress(math.max(0, c:GetCultureCost(i) - c:GetCulturalProgress(i)))",
         "production" => "local city = p:GetCities():GetCapitalCity(); local q = city and city:GetBuildQueue(); if not q or q:GetCurrentProductionTypeHash() == 0 then print(marker .. 'production'); return end; q:FinishProgress()",
         "heal" => "for _, u in p:GetUnits():Members() do u:SetDamage(0) end",

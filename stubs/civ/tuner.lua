@@ -36,7 +36,11 @@ local function player()
   local techs = {
     GetResearchingTech = function() return self.tech end,
     GetResearchCost = function() return self.techCost end,
-    GetResearchProgress = function() return self.techProgress end,
+    -- Progress is kept for each tech, so the game asks which one; anything but an index errors.
+    GetResearchProgress = function(_, tech)
+      if type(tech) ~= "number" then error("bad argument #1 to 'GetResearchProgress' (number expected)") end
+      return tech == self.tech and self.techProgress or 0
+    end,
     ChangeCurrentResearchProgress = function(_, amount)
       self.techProgress = self.techProgress + amount
       if self.techProgress >= self.techCost then self.tech, self.techProgress, self.techsDone = -1, 0, self.techsDone + 1 end
