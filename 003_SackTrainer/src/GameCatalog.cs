@@ -35,9 +35,10 @@ internal static class GameCatalog
     internal static IEnumerable<SteamInstall> SteamGames()
     {
         var root = SteamRoot();
-        // Case-insensitive, so a library that repeats the root with different casing is scanned
+        // Case-insensitive, and the root (which the registry keeps with '/') takes the platform's
+        // separator, so a library that repeats the root with different casing or slashes is scanned
         // once.
-        var libraries = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { root };
+        var libraries = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { root.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar) };
         var vdf = ReadText(Path.Combine(root, "steamapps", "libraryfolders.vdf"));
         if (vdf is not null)
         {
