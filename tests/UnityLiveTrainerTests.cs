@@ -75,10 +75,10 @@ public class UnityLiveTrainerTests {
     Assert.StartsWith("Vida 100 · Resistencia 40 ·", await game.Value('r'));
     Assert.Equal(true, (await game.Ask('g')).God);
     Assert.Equal(false, (await game.Ask('d')).God);
-    Assert.Equal(true, (await game.Ask('u')).Cet);
+    Assert.Equal(true, (await game.Ask('u')).Assist);
     await Task.Delay(1000);
     Assert.StartsWith("Vida 100 · Resistencia 40 ·", await game.Value('q'));
-    Assert.Equal(false, (await game.Ask('v')).Cet);
+    Assert.Equal(false, (await game.Ask('v')).Assist);
     game.Event("public");
     Assert.True(await Stand.Until(() => game.Ask('q').Result.Status == "soloOnly"));
     game.Event("private");
@@ -101,7 +101,7 @@ public class UnityLiveTrainerTests {
     Assert.Equal("spotted=True", game.Next());
     Assert.StartsWith("Segundos 54", await game.Value('b'));
     var assisted = await game.Ask('u');
-    Assert.Equal(true, assisted.Cet);
+    Assert.Equal(true, assisted.Assist);
     await Task.Delay(1500);
     Assert.Equal(assisted.Value, await game.Value('q'));
   }
@@ -144,7 +144,7 @@ public class UnityLiveTrainerTests {
     Assert.EndsWith("Comida 100 · Agua 25", await game.Value('f'));
     Assert.EndsWith("Comida 100 · Agua 100", await game.Value('w'));
     Assert.Equal(true, (await game.Ask('g')).God);
-    Assert.Equal(true, (await game.Ask('u')).Cet);
+    Assert.Equal(true, (await game.Ask('u')).Assist);
     await Task.Delay(1000);
     Assert.Contains("Oxígeno 45 ·", await game.Value('q'));
   }

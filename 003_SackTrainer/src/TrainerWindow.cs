@@ -202,7 +202,7 @@ internal sealed class TrainerWindow : Form {
     if (state.Message is not null) parts.Add(state.Message);
     if (state.God is bool god) parts.Add(god ? "Modo dios activado." : "Modo dios desactivado.");
     if (state.Item is int item) parts.Add("Objetos añadidos: " + item + ".");
-    if (state.Cet is bool assist) parts.Add(assist ? "Asistencia activada." : "Asistencia desactivada.");
+    if (state.Assist is bool assist) parts.Add(assist ? "Asistencia activada." : "Asistencia desactivada.");
     return string.Join(Environment.NewLine, parts);
   }
 

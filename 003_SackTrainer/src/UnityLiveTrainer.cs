@@ -122,15 +122,15 @@ internal static class UnityLiveTrainer
             if (maxItems > 0 && count is null) return new WorldBoxTrainer.State("error", build, Message: "El complemento no confirmó el objeto.");
             // Trailing flags are peeled from the end, so the assist flag must come after the god
             // flag in the reply.
-            bool? cet = answer[^1] switch
+            bool? assist = answer[^1] switch
             {
                 "assist:1" => true,
                 "assist:0" => false,
                 _ => null
             };
-            if (cet is not null) Array.Resize(ref answer, answer.Length - 1);
+            if (assist is not null) Array.Resize(ref answer, answer.Length - 1);
             // A reply with no assist flag counts as unconfirmed for 'u' and 'v'.
-            if (action is 'u' or 'v' && cet != (action == 'u'))
+            if (action is 'u' or 'v' && assist != (action == 'u'))
                 return new WorldBoxTrainer.State("error", build, Message: "El juego no confirmó el ajuste. Reinicia el juego desde SackTrainer.");
             bool? god = answer[^1] switch
             {
@@ -142,7 +142,7 @@ internal static class UnityLiveTrainer
             if (action is 'd' or 'g' && god != (action == 'g'))
                 return new WorldBoxTrainer.State("error", build, Message: "El complemento no confirmó el cambio de Modo dios.");
             var itemState = count switch { null => null, 0 => "inventoryFull", _ => "itemAdded" };
-            if (game == "cyberpunk" && answer.Length == 1) return new WorldBoxTrainer.State(itemState ?? (action == 'q' ? "live" : "cetApplied"), build, Cet: cet, Item: count);
+            if (game == "cyberpunk" && answer.Length == 1) return new WorldBoxTrainer.State(itemState ?? (action == 'q' ? "live" : "cetApplied"), build, Assist: assist, Item: count);
             string[] labels = game switch
             {
                 "parsecs" => ["Sopa", "Químicos", "Mineral", "Energía"],
@@ -159,7 +159,7 @@ internal static class UnityLiveTrainer
             if (answer.Length != labels.Length + 1 || answer.Skip(1).Any(value => !decimal.TryParse(value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var number) || number < 0))
                 return new WorldBoxTrainer.State("error", build);
             var values = string.Join(" · ", labels.Select((name, index) => name + " " + answer[index + 1]));
-            return new WorldBoxTrainer.State(itemState ?? (action == 'q' ? "live" : "liveApplied"), build, Value: values, God: god, Item: count, Cet: cet);
+            return new WorldBoxTrainer.State(itemState ?? (action == 'q' ? "live" : "liveApplied"), build, Value: values, God: god, Item: count, Assist: assist);
         }
         finally { File.Delete(request); File.Delete(reply); }
     }

@@ -7,7 +7,7 @@ internal static class WorldBoxTrainer {
   /// <summary>
   /// What a trainer answers: Status names the outcome, the rest are filled only where it has them.
   /// </summary>
-  internal sealed record State(string Status, string? Build = null, string? Value = null, bool? God = null, int? Item = null, bool? Cet = null, string? Message = null);
+  internal sealed record State(string Status, string? Build = null, string? Value = null, bool? God = null, int? Item = null, bool? Assist = null, string? Message = null);
 
   /// <summary>
   /// The running process whose main module is that file, or null. Every other process it looks at
