@@ -58,13 +58,13 @@ internal static class SackTrainerRunner
         logger = log;
         string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "SackTrainer", "Live", pid.ToString());
-        // Each known profile picks its own key string and unknown profiles share the last one;
-        // "gd" is appended before the key reaches the channel.
-        string key = profile == "repo" ? "qaeirjuv" : profile == "werecleaner" ? "qabfnruv" : profile == "parsecs" ? "qafkmrl" : profile == "seconds" ? "qafkwrl" : "qaofwruv";
+        // Each known profile picks its own command letters and unknown profiles share the last
+        // set; "gd" is appended before they reach the channel.
+        string commands = profile == "repo" ? "qaeirjuv" : profile == "werecleaner" ? "qabfnruv" : profile == "parsecs" ? "qafkmrl" : profile == "seconds" ? "qafkwrl" : "qaofwruv";
         // Hooks are installed before the channel exists, so godHooksReady is already set when the
         // first command reaches GodState.
         godHooksReady = InstallGodHooks();
-        channel = new LocalGameChannel(directory, profile, key + "gd", Apply, error => logger.LogWarning(error), null);
+        channel = new LocalGameChannel(directory, profile, commands + "gd", Apply, error => logger.LogWarning(error), null);
         // The prior runInBackground value is kept so Shutdown can restore it. Forcing it true
         // keeps polling alive while the window is unfocused.
         background = Application.runInBackground;
@@ -303,14 +303,14 @@ internal static class SackTrainerRunner
             storage.Add((item, runtime, amount, add));
         }
         object resources = null;
-        MethodInfo add2 = null;
+        MethodInfo addResource = null;
         var materials = new List<(object entry, FieldInfo amount, object key)>();
         if (profile == "parsecs")
         {
             resources = itemType.GetMethod("GetPlayerResources").Invoke(items, null);
             MethodInfo find = resources?.GetType().GetMethod("GetGameResourceById");
-            add2 = resources?.GetType().GetMethod("AddResource");
-            if (find == null || add2 == null) return "world";
+            addResource = resources?.GetType().GetMethod("AddResource");
+            if (find == null || addResource == null) return "world";
             foreach (string id in MaterialIds)
             {
                 object entry = find.Invoke(resources, new object[] { id });
@@ -357,7 +357,7 @@ internal static class SackTrainerRunner
         foreach (var material in materials)
         {
             int value = (int)material.amount.GetValue(material.entry);
-            if ((command == 'a' || command == 'l' || command == 'm' || command == 'r') && value < target) add2.Invoke(resources, new object[] { material.key, target - value });
+            if ((command == 'a' || command == 'l' || command == 'm' || command == 'r') && value < target) addResource.Invoke(resources, new object[] { material.key, target - value });
             states.Add(((int)material.amount.GetValue(material.entry)).ToString(CultureInfo.InvariantCulture));
         }
         return "ready|" + string.Join("|", states.ToArray()) + GodState(command);
