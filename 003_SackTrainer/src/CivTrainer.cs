@@ -53,7 +53,7 @@ internal static class CivTrainer
         }
         catch (Exception error) when (error is SocketException or IOException or ObjectDisposedException or OperationCanceledException) { return new("liveWaiting", game.Build); }
     }
-    private static void Open() { using Process? process = Process.Start(new ProcessStartInfo("steam://launch/289070/option1") { UseShellExecute = true }); }
+    private static void Open() { using Process? process = Process.Start(new ProcessStartInfo($"steam://launch/{AppId}/option1") { UseShellExecute = true }); }
     internal static async Task<WorldBoxTrainer.State> QueryAsync(Stream stream, string build, string action, CancellationToken cancel)
     {
         await SendAsync(stream, 4, "APP:SackTrainer", cancel); await SendAsync(stream, 4, "LSQ:", cancel);
@@ -161,7 +161,7 @@ internal static class CyberpunkTrainer
             // A running game without the add-on files cannot be set up in place, so the result
             // asks for a restart.
             if (!cetPresent || !File.Exists(target) || !Directory.Exists(channel)) return new("cetRestart", game.Build);
-            ItemOrders.Refresh("cyberpunk", Path.Combine(channel, "item-catalog-v1.tsv"));
+            ItemOrders.Refresh("cyberpunk", Path.Combine(channel, ItemOrders.CatalogFile));
             WorldBoxTrainer.State state = order is null ? await UnityLiveTrainer.QueryCyberpunkActionAsync(channel, game.Build, Action(command)) : await UnityLiveTrainer.QueryCyberpunkItemAsync(channel, game.Build, order);
             return state.Status == "liveWaiting" ? new("cetWaiting", game.Build) : state;
         }

@@ -44,7 +44,7 @@ static class DstTrainer
       {
         if (command != "open") return new WorldBoxTrainer.State("dstClosed", game.Build);
         string bridge = Path.Combine(AppContext.BaseDirectory, "bridge", "dst");
-        ItemOrders.Refresh("dst", Path.Combine(bridge, "item-catalog-v1.tsv"));
+        ItemOrders.Refresh("dst", Path.Combine(bridge, ItemOrders.CatalogFile));
 
         foreach (var file in new[] { "modinfo.lua", "modmain.lua" })
         {

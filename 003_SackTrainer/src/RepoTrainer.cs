@@ -43,7 +43,7 @@ internal sealed class RepoTrainer {
     // Only "open" launches the game. Other commands need it already running.
     if (command != "open") return new("liveClosed", game.Build);
     await UnityLiveTrainer.PrepareAsync(game.Root);
-    using var _ = Process.Start(new ProcessStartInfo("steam://rungameid/3241660") { UseShellExecute = true });
+    using var _ = Process.Start(new ProcessStartInfo($"steam://rungameid/{AppId}") { UseShellExecute = true });
     return new("starting", game.Build);
   }
 }
