@@ -167,7 +167,7 @@ internal static class CyberpunkTrainer
         }
         if (!cetPresent)
         {
-            System.Diagnostics.FileVersionInfo version = System.Diagnostics.FileVersionInfo.GetVersionInfo(executable);
+            FileVersionInfo version = FileVersionInfo.GetVersionInfo(executable);
             (string release, string archive, string sha256) = CetRelease(version.FileMajorPart, version.FileMinorPart, version.FileBuildPart, version.FilePrivatePart);
             if (release.Length == 0) return new("cetUnsupported", game.Build);
             // Only "open" downloads and installs. Other commands just report that the game is
